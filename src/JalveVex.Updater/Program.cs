@@ -29,7 +29,7 @@ static class Program
                 case "--check": checkOnly = true; break;
                 case "--no-launch": noLaunch = true; break;
                 case "--help" or "-h":
-                    Console.WriteLine("JalveVex-Updater [--check] [--no-launch] [--manifest <url>]");
+                    Console.WriteLine("JalveVex-Updater [--check] [--no-launch] [--manifest=<url>]");
                     return 0;
                 default:
                     if (arg.StartsWith("--manifest=", StringComparison.Ordinal))
