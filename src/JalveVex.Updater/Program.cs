@@ -162,19 +162,19 @@ static class Program
 
     private static int ReplaceAndRestart(string[] args)
     {
-        if (!TryGetArgument(args, "--replace-pid", out string? processId) ||
-            !TryGetArgument(args, "--replace-target", out string? target) ||
-            !TryGetArgument(args, "--replace-temp", out string? temp) ||
-            !TryGetArgument(args, "--replace-launch", out string? launch))
+        if (!TryGetArgument(args, "--replace-pid", out string processId) ||
+            !TryGetArgument(args, "--replace-target", out string target) ||
+            !TryGetArgument(args, "--replace-temp", out string temp) ||
+            !TryGetArgument(args, "--replace-launch", out string launch))
         {
             Console.Error.WriteLine("Replacement arguments are incomplete.");
             return 4;
         }
 
         if (!int.TryParse(processId, out int pid) ||
-            !Path.IsPathFullyQualified(target!) ||
-            !Path.IsPathFullyQualified(temp!) ||
-            !Path.IsPathFullyQualified(launch!))
+            !Path.IsPathFullyQualified(target) ||
+            !Path.IsPathFullyQualified(temp) ||
+            !Path.IsPathFullyQualified(launch))
         {
             Console.Error.WriteLine("Replacement arguments are invalid.");
             return 4;
@@ -197,10 +197,10 @@ static class Program
                 return 3;
             }
 
-            File.Move(temp!, target!, overwrite: true);
-            Process.Start(new ProcessStartInfo(launch!)
+            File.Move(temp, target, overwrite: true);
+            Process.Start(new ProcessStartInfo(launch)
             {
-                WorkingDirectory = Path.GetDirectoryName(launch!),
+                WorkingDirectory = Path.GetDirectoryName(launch),
                 UseShellExecute = true
             });
             return 0;
@@ -211,10 +211,10 @@ static class Program
             {
                 if (!File.Exists(temp))
                     return 3;
-                File.Move(temp!, target!, overwrite: true);
-                Process.Start(new ProcessStartInfo(launch!)
+                File.Move(temp, target, overwrite: true);
+                Process.Start(new ProcessStartInfo(launch)
                 {
-                    WorkingDirectory = Path.GetDirectoryName(launch!),
+                    WorkingDirectory = Path.GetDirectoryName(launch),
                     UseShellExecute = true
                 });
                 return 0;
@@ -232,7 +232,7 @@ static class Program
         }
     }
 
-    private static bool TryGetArgument(string[] args, string name, out string? value)
+    private static bool TryGetArgument(string[] args, string name, out string value)
     {
         string prefix = name + "=";
         string? found = args.FirstOrDefault(arg => arg.StartsWith(prefix, StringComparison.Ordinal));
